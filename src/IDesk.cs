@@ -26,3 +26,9 @@ public interface IDesk
     /// <summary>One thing that happened: masked on the way out, or copied back with real values.</summary>
     void Note(string message, IReadOnlyList<Row>? rows = null, string? label = null);
 }
+
+/// <summary>One caught value as the desk shows it: the person's own, and the stand-in the AI app gets.</summary>
+public sealed record Row(string Kind, string Shown, string Fake);
+
+/// <summary>What to ask before a paste: the words, the rows, the "… gets:" label, and whether Paste Original is offered.</summary>
+public sealed record Question(string Text, IReadOnlyList<Row> Rows, string Label, bool AllowOriginal);
