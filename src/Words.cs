@@ -10,6 +10,8 @@ public static class Words
     /// <summary>Panel buttons.</summary>
     public const string PasteMasked = "Paste Masked (Ctrl+V)";
     public const string PasteOriginal = "Paste Original (Ctrl+Alt+V)";
+    /// <summary>Tray menu.</summary>
+    public const string Quit = "Quit";
 
     /// <summary>"Perplexity gets:" / "Perplexity got:", the app in the words a person reads.</summary>
     public static string Gets(string? app) => (app ?? "The AI app") + " gets:";
