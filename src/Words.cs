@@ -12,6 +12,13 @@ public static class Words
     public const string PasteOriginal = "Paste Original (Ctrl+Alt+V)";
     /// <summary>Tray menu.</summary>
     public const string Quit = "Quit";
+    public const string Pause = "Pause for an hour";
+    public const string Resume = "Resume";
+    public const string TurnOff = "Turn off";
+    public const string TurnOn = "Turn on";
+    public const string MaskContacts = "Mask contact details";
+    public const string RestoreOnCopy = "Put real values back on copy";
+    public const string ShowNotes = "Show notes";
 
     /// <summary>"Perplexity gets:" / "Perplexity got:", the app in the words a person reads.</summary>
     public static string Gets(string? app) => (app ?? "The AI app") + " gets:";
@@ -30,6 +37,13 @@ public static class Words
     public static string CopiedBack(string app) =>
         $"Copied with your real values, in place of the stand-ins {app} got. " +
         "Paste it into your code or files. Pasting it into an AI chat asks again.";
+
+    /// <summary>The first start's note, naming the apps watched.</summary>
+    public static string Welcome(IEnumerable<string> apps) =>
+        $"Ixvirio now watches {string.Join(", ", apps.SkipLast(1))} and {apps.Last()}. " +
+        "A secret you paste into them goes as a stand-in.";
+
+    public static string Update(string version) => $"Ixvirio {version} is out.";
 
     /// <summary>"an API key" and "an API key, a password and a card number" and so on.</summary>
     public static string List(IReadOnlyList<string> kinds)

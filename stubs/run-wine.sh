@@ -6,6 +6,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 command -v wine Xvfb xdotool openbox >/dev/null ||
   { apt-get update && apt-get install -y wine64 xvfb xdotool openbox; }
+# No run asks updates.example: the update check goes to this machine unless told otherwise.
+export IXVIRIO_TEST_UPDATES="${IXVIRIO_TEST_UPDATES:-http://127.0.0.1:8765/latest}"
 export DISPLAY=:99 WINEPREFIX="$HOME/.wine-ixvirio" WINEARCH=win64 WINEDEBUG=-all WINEDLLOVERRIDES="mshtml=;winedbg.exe=d"
 dotnet publish app -c Release -r win-x64 --self-contained -o out/win-x64
 [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1280x800x24 -nolisten tcp & sleep 2; openbox & }
