@@ -11,7 +11,9 @@ public sealed class RuleTests
         var m = engine.Mask(text, contacts: true);
         Assert.Equal(["API key", "Password", "Card number", "Email address", "Phone number"], m.Kinds);
         Assert.Equal("sk-pro…Ij90", m.Items[0].Shown);
-        foreach (var i in m.Items) Assert.Matches(@"^sk-proj-\w{20}$|^\w{4}-\w{3}_\d$|^\d{4}-\d{4}-\d{4}-\d{4}$|^[a-z]{2}\.[a-z]{3}@[a-z]{4}\.[a-z]{7}\.[a-z]{3}$|^\+\d\d \d\d \d{4} \d{4}$", i.Fake);
+        string[] shapes = [@"sk-proj-([A-Z][a-z]\d\d){5}", @"[A-Z][a-z]{3}-[A-Z][a-z]{2}_\d", @"\d{4}-\d{4}-\d{4}-\d{4}",
+            @"[a-z]{2}\.[a-z]{3}@[a-z]{4}\.[a-z]{7}\.[a-z]{3}", @"\+\d\d \d\d \d{4} \d{4}"];
+        Assert.All(m.Items.Zip(shapes), p => Assert.Matches($"^{p.Second}$", p.First.Fake));
         Assert.EndsWith(" on 2026-12-18", m.Text);
         Assert.Equal((text, 5), engine.RestoreCopy(m.Text));
     }
