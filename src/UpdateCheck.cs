@@ -13,7 +13,7 @@ public static class UpdateCheck
 
     /// <summary>Dotted numbers are compared numerically, or 0.9.6 would sort above 0.9.10.</summary>
     public static bool Newer(string? a, string? b) =>
-        Parts(a!).Zip(Parts(b!)).FirstOrDefault(p => p.First != p.Second) is var (x, y) ? x > y : false;
+        Parts(a).Zip(Parts(b)).FirstOrDefault(p => p.First != p.Second) is var (x, y) ? x > y : false;
 
     /// <summary>Given a fetch of the file, returns a version worth telling about, or null.</summary>
     public static async Task<string?> Run(Settings s, string current, Func<Uri, Task<string>> get, DateTime now)
@@ -35,6 +35,6 @@ public static class UpdateCheck
         return Newer(s.LatestVersion, current) ? s.LatestVersion : null;
     }
 
-    internal static int[] Parts(string v) =>
+    internal static int[] Parts(string? v) =>
         (v ?? "").Split('.').Select(n => int.TryParse(n, out var i) ? i : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
 }
