@@ -48,7 +48,7 @@ public static class Words
     /// <summary>"an API key" and "an API key, a password and a card number" and so on.</summary>
     public static string List(IReadOnlyList<string> kinds)
     {
-        var kind = kinds.Select(k =>
+        var phrases = kinds.Select(k =>
         {
             var w = k.Split(' ')[0];
             // Lowercases the first letter unless the first word has capitals after it: "Password"
@@ -57,16 +57,16 @@ public static class Words
             // A kind with a count in it takes no article.
             if (k.Contains('×')) return k;
             // Only a leading vowel letter picks "an", so "an API key" but "a URL".
-            return (aeiou.Contains(k[0]) ? "an " : "a ") + k;
+            return (Vowels.Contains(k[0]) ? "an " : "a ") + k;
         }).ToList();
         // An empty list still reads as a sentence: "a secret".
-        return kind.Count switch
+        return phrases.Count switch
         {
             0 => "a secret",
-            1 => kind[0],
-            _ => string.Join(", ", kind[..^1]) + " and " + kind[^1],
+            1 => phrases[0],
+            _ => string.Join(", ", phrases[..^1]) + " and " + phrases[^1],
         };
     }
 
-    private const string aeiou = "aeiouAEIOU";
+    private const string Vowels = "aeiouAEIOU";
 }
