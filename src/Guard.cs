@@ -206,12 +206,8 @@ public sealed class Guard
         ownSeq = desk.Sequence;
     }
 
-    private static IReadOnlyList<Row> Rows(Check c)
-    {
-        var rows = new List<Row>();
-        rows.AddRange(c.Masked.Items.Select(i => new Row(i.Kind, i.Shown, i.Fake)));
-        return rows.AsReadOnly();
-    }
+    private static IReadOnlyList<Row> Rows(Check c) =>
+        c.Masked.Items.Select(i => new Row(i.Kind, i.Shown, i.Fake)).ToList().AsReadOnly();
 
     /// <summary>One place that never traps someone's clipboard, copy, or paste.</summary>
     private static void Safely(Action a, Action? fallback = null)
