@@ -25,14 +25,12 @@ public sealed class Engine
 
     private static readonly Regex Date = new(@"^(\d{4}[-./]\d{1,2}[-./]\d{1,2}|\d{1,2}[-./]\d{1,2}[-./]\d{2,4})$");
 
-    /// <summary>Real value to its item and stand-in to real value, kept while the program runs so each value always gets the same one.</summary>
-    private readonly Dictionary<string, Item> given = [];
+    /// <summary>Real value to its row and stand-in to real value, kept while the program runs so each value always gets the same one.</summary>
+    private readonly Dictionary<string, Row> given = [];
     private readonly Dictionary<string, string> reals = [];
 
-    public sealed record Item(string Kind, string Shown, string Fake);
-
-    /// <summary>The masked text, one item per value caught, and the kinds for the words a person reads.</summary>
-    public sealed record Masked(string Text, Item[] Items, string[] Kinds)
+    /// <summary>The masked text, one row per value caught, and the kinds for the words a person reads.</summary>
+    public sealed record Masked(string Text, Row[] Items, string[] Kinds)
     {
         public bool Caught => Items.Length > 0;
     }
@@ -70,7 +68,7 @@ public sealed class Engine
             }
 
         var masked = new StringBuilder();
-        var items = new List<Item>();
+        var items = new List<Row>();
         var at = 0;
         foreach (var (v, kind, keep) in found.OrderBy(f => f.Value.Index))
         {
