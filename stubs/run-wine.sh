@@ -4,8 +4,8 @@
 # seconds for every hidden window. Look at the screen with `import -window root shot.png`.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-command -v wine Xvfb xdotool openbox >/dev/null ||
-  { apt-get update && apt-get install -y wine64 xvfb xdotool openbox; }
+which wine Xvfb xdotool openbox import >/dev/null ||
+  { apt-get update && apt-get install -y wine64 xvfb xdotool openbox imagemagick; }
 # No run asks updates.example: the update check goes to this machine unless told otherwise.
 export IXVIRIO_TEST_UPDATES="${IXVIRIO_TEST_UPDATES:-http://127.0.0.1:8765/latest}"
 export DISPLAY=:99 WINEPREFIX="$HOME/.wine-ixvirio" WINEARCH=win64 WINEDEBUG=-all WINEDLLOVERRIDES="mshtml=;winedbg.exe=d"
